@@ -98,7 +98,7 @@ public partial class AdvancedControl : UserControl
             // fast machines.
             if (done != work)
                 Busy.Show("正在检测高级清理项", "Windows.old / 休眠文件 / 系统还原点",
-                          determinate: false, showSpinner: true);
+                          cancellable: false, indeterminate: true);
 
             var data = await work;
             sw.Stop();
@@ -203,7 +203,7 @@ public partial class AdvancedControl : UserControl
 
         // 文件多时可能要几分钟，必须用不确定进度条 + 旋转指示符
         Busy.Show("正在清理 Windows.old", "文件较多时可能需要几分钟，请勿关闭程序…",
-                  determinate: false, showSpinner: true);
+                  cancellable: false, indeterminate: true);
         WinOldStatusText.Text = "正在清理…";
         // Recycling runs off the UI thread because a large folder can take minutes.
         var res = await Task.Run(() => Cleaner.RecyclePath(@"C:\Windows.old"));
@@ -226,7 +226,7 @@ public partial class AdvancedControl : UserControl
         if (dlg.ShowDialog() != true) return;
         // powercfg 非交互，转后台线程；UAC 弹窗由系统完成，先显示忙态
         Busy.Show("正在关闭休眠功能", "正在执行 powercfg（可能弹出 UAC 授权窗口）…",
-                  determinate: false, showSpinner: true);
+                  cancellable: false, indeterminate: true);
         HiberStatusText.Text = "正在执行（可能弹出 UAC 授权窗口）…";
 
         await Task.Run(() => AdvancedOps.RunElevated(
@@ -246,7 +246,7 @@ public partial class AdvancedControl : UserControl
         if (dlg.ShowDialog() != true) return;
         // vssadmin 非交互，转后台线程；UAC 弹窗由系统完成，先显示忙态
         Busy.Show("正在删除系统还原点", "正在执行 vssadmin（可能弹出 UAC 授权窗口）…",
-                  determinate: false, showSpinner: true);
+                  cancellable: false, indeterminate: true);
         ShadowStatusText.Text = "正在执行（可能弹出 UAC 授权窗口）…";
 
         int rc = await Task.Run(() => AdvancedOps.RunElevated(

@@ -43,7 +43,7 @@ public partial class HistoryDialog : Window
     private void OnClear(object sender, RoutedEventArgs e)
     {
         var dlg = new ConfirmWindow("清空清理记录", "将删除全部清理历史记录（不影响累计统计）。是否继续？",
-            "清空", "取消", isDanger: true) { Owner = this };
+            "清空", "取消", danger: true) { Owner = this };
         if (dlg.ShowDialog() != true) return;
         // Clear touches only the history list; the cumulative totals in SettingsStore are kept, as
         // the confirm text says.

@@ -501,13 +501,18 @@ namespace DradeLix.Controls
 
             if (result.Success)
             {
-                new ConfirmWindow(
+                bool open = new ConfirmWindow(
                     "迁移完成",
                     $"已将 {sourceDir} 迁移到：\n{result.NewPath}\n\n已释放 {Helpers.FormatSize(result.MovedSize)} 空间，原位置已自动建立目录联接。",
                     "打开目标位置", "关闭", false)
                 {
                     Owner = Window.GetWindow(this),
-                }.ShowDialog();
+                }.ShowDialog() == true;
+                // 「打开目标位置」：同 OnOpen，在资源管理器中打开新位置
+                if (open)
+                {
+                    try { Process.Start("explorer.exe", "\"" + result.NewPath + "\""); } catch { }
+                }
                 // The map is not re-rendered, so the moved folder still shows with its old size
                 // until the next analysis.
                 _selected = null;

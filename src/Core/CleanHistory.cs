@@ -5,6 +5,21 @@ using System.Text.Json;
 
 namespace DradeLix.Core;
 
+/// <summary>一条清理记录</summary>
+public sealed class CleanRecord
+{
+    public DateTime Time { get; set; }
+    public long Freed { get; set; }             // 释放字节数
+    public int ItemCount { get; set; }
+    public int Failed { get; set; }
+    public int PendingReboot { get; set; }      // 标记为重启后删除的文件数
+    public string Categories { get; set; } = "";
+
+    /// <summary>清理记录列表中的一行。</summary>
+    public override string ToString() =>
+        $"{Time:yyyy-MM-dd HH:mm}  释放 {Helpers.FormatSize(Freed)}  {ItemCount} 项  {Categories}";
+}
+
 /// <summary>清理历史日志（%LOCALAPPDATA%\DradeLix\clean_history.jsonl，仅保留最近 200 条）</summary>
 public static class CleanHistory
 {

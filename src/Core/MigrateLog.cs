@@ -58,10 +58,13 @@ public static class MigrateLog
             foreach (var line in File.ReadAllLines(LogPath))
             {
                 if (string.IsNullOrWhiteSpace(line)) continue;
-                // No per-line catch: one malformed line stops loading, and only records read
-                // before it are returned.
-                var rec = JsonSerializer.Deserialize<MigrateRecord>(line);
-                if (rec != null) list.Add(rec);
+                // A malformed line is skipped on its own, so the newer records still load.
+                try
+                {
+                    var rec = JsonSerializer.Deserialize<MigrateRecord>(line);
+                    if (rec != null) list.Add(rec);
+                }
+                catch { }
             }
         }
         catch { }

@@ -161,10 +161,13 @@ public static class Scanner
     private static List<ScanItem> ScanTemp()
     {
         var list = new List<ScanItem>();
-        // GetTempPath usually resolves to the same folder as LocalAppData\Temp. Both are scanned,
-        // so the same entries can appear twice and the category total can be counted double.
+        // GetTempPath usually resolves to the same folder as LocalAppData\Temp; the second is
+        // scanned only where it is another folder, so no entry is listed twice.
+        string userTemp = Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\', '/');
+        string localTemp = Path.GetFullPath(Path.Combine(LocalAppData, "Temp")).TrimEnd('\\', '/');
         list.AddRange(EntriesOf(Path.GetTempPath()));
-        list.AddRange(EntriesOf(Path.Combine(LocalAppData, "Temp")));
+        if (!userTemp.Equals(localTemp, StringComparison.OrdinalIgnoreCase))
+            list.AddRange(EntriesOf(Path.Combine(LocalAppData, "Temp")));
         list.AddRange(EntriesOf(Path.Combine(Win, "Temp")));
         list.AddRange(EntriesOf(Path.Combine(Win, "Prefetch")));
         return list;

@@ -73,9 +73,13 @@ public static class SpaceAnalyzer
         }
         catch { }
 
-        // At the depth limit a node keeps only its own file sizes, so deeper content is not
-        // counted in any Size.
-        if (depth >= maxDepth) return node; // 触达最大深度，直接返回不再下探
+        // At the depth limit a node gets no children, but its Size still counts everything below
+        // it (links skipped).
+        if (depth >= maxDepth)
+        {
+            node.Size = Helpers.DirSize(dir);
+            return node; // 触达最大深度，直接返回不再下探
+        }
 
         try
         {
@@ -106,6 +110,8 @@ public static class SpaceAnalyzer
     /// <summary>自底向上汇总目录总大小（目录自身文件占用 + 所有子目录）。</summary>
     private static long Compute(FolderNode node)
     {
+        // A node cut off at the depth limit already holds the size of all below it.
+        if (!node.HasChildren && node.Size > 0) return node.Size;
         long total = node.FilesSize;
         foreach (var c in node.Children) total += Compute(c);
         node.Size = total;
