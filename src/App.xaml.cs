@@ -32,6 +32,9 @@ public partial class App : Application
 
     private const string TestLogPath = @"D:\C\dradelix\_scan_test.txt";
 
+    /// <summary>The scan test's progress callbacks run on pool threads at once; each append takes this lock.</summary>
+    private static readonly object TestLogLock = new();
+
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool AttachConsole(int dwProcessId);
 
@@ -331,7 +334,7 @@ public partial class App : Application
     {
         var sw = Stopwatch.StartNew();
         var results = await Core.Scanner.ScanAsync(
-            new Progress<string>(n => { Console.WriteLine("  [done] " + n); File.AppendAllText(TestLogPath, "  [done] " + n + Environment.NewLine); }));
+            new Progress<string>(n => { lock (TestLogLock) { Console.WriteLine("  [done] " + n); File.AppendAllText(TestLogPath, "  [done] " + n + Environment.NewLine); } }));
         sw.Stop();
 
         long total = 0; int items = 0;
@@ -343,12 +346,12 @@ public partial class App : Application
                 Core.Helpers.FormatSize(r.TotalSize).PadLeft(10) + " " +
                 r.Count.ToString().PadLeft(6) + " items";
             Console.WriteLine(line);
-            File.AppendAllText(TestLogPath, line + Environment.NewLine);
+            lock (TestLogLock) File.AppendAllText(TestLogPath, line + Environment.NewLine);
             total += r.TotalSize;
             items += r.Count;
         }
         string summary = $"TOTAL {Core.Helpers.FormatSize(total)} / {items} items / {sw.Elapsed.TotalSeconds:F1}s";
         Console.WriteLine(summary);
-        File.AppendAllText(TestLogPath, summary + Environment.NewLine);
+        lock (TestLogLock) File.AppendAllText(TestLogPath, summary + Environment.NewLine);
     }
 }

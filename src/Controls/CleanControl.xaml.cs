@@ -351,7 +351,7 @@ namespace DradeLix.Controls
                     System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, $"t{i}.tmp"),
                         new byte[4096]);
             }
-            catch { return; }
+            catch (Exception ex) { StatusText.Text = "自检异常：" + ex.Message; return; }
 
             var items = new List<ScanItem>();
             foreach (var f in System.IO.Directory.EnumerateFiles(dir))

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace DradeLix.Core;
 
-/// <summary>shell32 / kernel32 P/Invoke：回收站查询与清空、移入回收站、重启后删除。</summary>
+/// <summary>shell32 / kernel32 P/Invoke：回收站查询与清空、移入回收站、重启后删除、长路径名。</summary>
 internal static class Native
 {
     [StructLayout(LayoutKind.Sequential)]
@@ -50,4 +50,7 @@ internal static class Native
     public static extern bool MoveFileEx(string lpExistingFileName, string? lpNewFileName, int dwFlags);
 
     public const int MOVEFILE_DELAY_UNTIL_REBOOT = 0x4;
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern uint GetLongPathName(string lpszShortPath, System.Text.StringBuilder lpszLongPath, uint cchBuffer);
 }

@@ -161,9 +161,13 @@ public static class Scanner
     private static List<ScanItem> ScanTemp()
     {
         var list = new List<ScanItem>();
-        // GetTempPath usually resolves to the same folder as LocalAppData\Temp; the second is
-        // scanned only where it is another folder, so no entry is listed twice.
+        // GetTempPath usually resolves to the same folder as LocalAppData\Temp, often in its short
+        // form (C:\Users\ADMINI~1\...), so it is compared in its long form; the second is scanned
+        // only where it is another folder, so no entry is listed twice.
         string userTemp = Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\', '/');
+        var longTemp = new System.Text.StringBuilder(1024);
+        if (OperatingSystem.IsWindows() && Native.GetLongPathName(userTemp, longTemp, 1024) is > 0 and < 1024)
+            userTemp = longTemp.ToString();
         string localTemp = Path.GetFullPath(Path.Combine(LocalAppData, "Temp")).TrimEnd('\\', '/');
         list.AddRange(EntriesOf(Path.GetTempPath()));
         if (!userTemp.Equals(localTemp, StringComparison.OrdinalIgnoreCase))

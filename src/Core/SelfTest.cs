@@ -52,10 +52,10 @@ public static class SelfTest
         catch (Exception ex) { Add("设置持久化", false, ex.Message); }
 
         // 2. 白名单匹配
+        // Checks 2 and 3 swap in their own whitelists and then put the user's own list back.
+        var userWhitelist = SettingsStore.Current.Whitelist;
         try
         {
-            // This replaces the whole whitelist and the step then clears and saves it, so any
-            // entries the user had are gone after this check.
             SettingsStore.Current.Whitelist = new List<string>
             {
                 @"D:\Work\*", @"*\重要资料", @"C:\Temp\ExactFolder"
@@ -68,7 +68,7 @@ public static class SelfTest
             bool d = SettingsStore.IsWhitelisted(@"C:\Temp\ExactFolder\f.dat");
             bool e = !SettingsStore.IsWhitelisted(@"D:\Other\c.txt");
             bool ok = a && b && c && d && e;
-            SettingsStore.Current.Whitelist.Clear();
+            SettingsStore.Current.Whitelist = userWhitelist;
             SettingsStore.Save();
             Add("白名单通配符匹配", ok,
                 $"工作区={a} 子目录={b} 通配={c} 精确前缀={d} 未命中放行={e}");
@@ -89,7 +89,7 @@ public static class SelfTest
             // keep; found holds 2 files and only b.tmp should survive.
             SettingsStore.Current.Whitelist = new List<string> { Path.Combine(probe, "keep") + "*" };
             var kept = found.Where(p => !SettingsStore.IsWhitelisted(p)).ToList();
-            SettingsStore.Current.Whitelist.Clear();
+            SettingsStore.Current.Whitelist = userWhitelist;
             SettingsStore.Save();
             bool ok = found.Count == 2 && kept.Count == 1;
             Add("扫描时白名单过滤", ok, $"原始 {found.Count} 个 → 过滤后 {kept.Count} 个");
@@ -99,6 +99,8 @@ public static class SelfTest
         // 4. 清理历史
         try
         {
+            // The user's records are read first and appended again, oldest first, after the check.
+            var userHistory = CleanHistory.Load();
             CleanHistory.Clear();
             CleanHistory.Append(new CleanRecord { Time = DateTime.Now, Freed = 1048576, ItemCount = 10, Categories = "测试" });
             CleanHistory.Append(new CleanRecord { Time = DateTime.Now, Freed = 2048, ItemCount = 2, Categories = "测试2" });
@@ -107,6 +109,7 @@ public static class SelfTest
             // back at index 0.
             bool ok = recs.Count == 2 && recs[0].Categories == "测试2";
             CleanHistory.Clear();
+            foreach (var r in Enumerable.Reverse(userHistory)) CleanHistory.Append(r);
             Add("清理历史记录", ok, ok ? $"写入 2 条，读回 {recs.Count} 条，倒序正确" : $"读回 {recs.Count} 条");
         }
         catch (Exception ex) { Add("清理历史记录", false, ex.Message); }

@@ -102,8 +102,6 @@ public static class SpaceAnalyzer
         catch (OperationCanceledException) { throw; }
         catch { }
 
-        // 子目录按大小降序排列
-        node.Children.Sort((a, b) => b.Size.CompareTo(a.Size));
         return node;
     }
 
@@ -114,6 +112,8 @@ public static class SpaceAnalyzer
         if (!node.HasChildren && node.Size > 0) return node.Size;
         long total = node.FilesSize;
         foreach (var c in node.Children) total += Compute(c);
+        // 子目录按大小降序排列（此时各子目录的 Size 已算出）
+        node.Children.Sort((a, b) => b.Size.CompareTo(a.Size));
         node.Size = total;
         return total;
     }

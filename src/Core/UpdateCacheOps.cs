@@ -19,6 +19,7 @@ public static class UpdateCacheOps
     }
 
     // 查询服务是否在运行
+    // Any state but stopped counts, so a service still stopping (it holds its files) is running.
     public static bool IsRunning(string serviceName)
     {
         // Both handles start at zero so the finally block only closes what was actually opened,
@@ -34,7 +35,7 @@ public static class UpdateCacheOps
             if (hSvc == IntPtr.Zero) return false;
             var status = new SERVICE_STATUS();
             if (!QueryServiceStatus(hSvc, ref status)) return false;
-            return status.dwCurrentState == SERVICE_RUNNING;
+            return status.dwCurrentState != SERVICE_STOPPED;
         }
         catch { return false; }
         finally
