@@ -21,15 +21,11 @@ namespace DradeLix.Controls
     /// </summary>
     public partial class SpaceAnalyzerControl : UserControl
     {
-        // 命名元素只会由 XAML 生成的代码赋值，
-        // 编译器无法静态确认这点，因此这个警告属于误报。
-#pragma warning disable CS8618
         public SpaceAnalyzerControl()
         {
             InitializeComponent();
             MapHost.SizeChanged += (_, _) => Render();
         }
-#pragma warning restore CS8618
 
         private FolderNode? _root;
         private FolderNode? _current;
@@ -202,13 +198,11 @@ namespace DradeLix.Controls
             // constructor calls Render again once a size is known.
             if (w <= 0 || h <= 0) return;
 
-#pragma warning disable CS8604
             _rects.AddRange(TreemapLayout.Layout(_current, w, h, 2));
-#pragma warning restore CS8604
 
-            // Despite its name this holds the full map area; a rectangle below 0.4% of it is
-            // skipped, e.g. under 3,200 px² on an 800×1000 map.
-            double minArea = w * h;
+            // A rectangle below 0.4% of the map area is skipped, e.g. under 3,200 px² on an
+            // 800×1000 map.
+            double mapArea = w * h;
             int colorIdx = 0;
 
             // Skipped rectangles stay in _rects, so clicks on an undrawn area still hit-test and
@@ -216,7 +210,7 @@ namespace DradeLix.Controls
             foreach (var item in _rects)
             {
                 // 面积占比过小的矩形不绘制
-                if (item.W * item.H / minArea < 0.004 && item.W > 0 && item.H > 0)
+                if (item.W * item.H / mapArea < 0.004 && item.W > 0 && item.H > 0)
                     continue;
 
                 // The colour advances only for drawn rectangles, so the palette cycles without
