@@ -494,8 +494,7 @@ public static class Scanner
 
         // The list is sorted by size before Take, so the cap keeps the 300 largest files. The
         // bag's order is not deterministic, so ties can come out in any order.
-        var sorted = bag.OrderByDescending(i => i.Size).Take(MaxDisplayItems).ToList();
-        return sorted;
+        return bag.OrderByDescending(i => i.Size).Take(MaxDisplayItems).ToList();
     }
 }
 

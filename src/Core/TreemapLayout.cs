@@ -40,8 +40,7 @@ public static class TreemapLayout
         if (leaves.Count == 0) return items;
 
         long total = leaves.Sum(i => i.Size);
-        Squarify(leaves.Select(i => (i.Name, i.Size, i.Node)).ToList(),
-            0, 0, width, height, total, 0, maxDepth, items);
+        Squarify(leaves, 0, 0, width, height, total, 0, maxDepth, items);
         return items;
     }
 
