@@ -130,14 +130,14 @@ public partial class AdvancedControl : UserControl
     {
         // -1 marks "no Windows.old"; a present but empty folder gives 0 and still enables the
         // clean button.
-        long ws = -1, hiber = 0, shadow = 0;
-        try { if (Directory.Exists(@"C:\Windows.old")) ws = Helpers.DirSize(@"C:\Windows.old"); } catch { }
+        long winOld = -1, hiber = 0, shadow = 0;
+        try { if (Directory.Exists(@"C:\Windows.old")) winOld = Helpers.DirSize(@"C:\Windows.old"); } catch { }
         try { var fi = new FileInfo(@"C:\hiberfil.sys"); if (fi.Exists) hiber = fi.Length; } catch { }
         bool admin = AppState.IsAdmin;
         // Shadow storage is only queried when elevated; otherwise it stays 0 and IsAdmin false
         // drives the UI.
-        if (admin) { try { shadow = AdvancedOps.GetShadowStorageUsed().Item1; } catch { } }
-        return new DetectData(ws, hiber, shadow, admin);
+        if (admin) { try { shadow = AdvancedOps.GetShadowStorageUsed().Used; } catch { } }
+        return new DetectData(winOld, hiber, shadow, admin);
     }
 
     private void ApplyDetectResult(DetectData d, long elapsedMs)

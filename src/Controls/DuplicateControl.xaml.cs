@@ -15,7 +15,7 @@ namespace DradeLix.Controls
     {
         private bool _scanning;
         private bool _cleaning;
-        private CancellationTokenSource _dupCts;
+        private CancellationTokenSource _cleanCts;
         private CancellationTokenSource _scanCts;
         private readonly List<GroupVm> _groups = new List<GroupVm>();
         /// <summary>
@@ -175,7 +175,7 @@ namespace DradeLix.Controls
             Busy.ResetCancelButton();
             Busy.Show("正在清理重复文件", "共 " + selectedFiles.Count + " 个文件", true, false);
             Busy.SetProgress(0);
-            _dupCts = new CancellationTokenSource();
+            _cleanCts = new CancellationTokenSource();
             Busy.CancelRequested += OnCleanCancel;
             try
             {
@@ -189,7 +189,7 @@ namespace DradeLix.Controls
                     IsDirectory = false,
                     UseRecycleBin = true
                 }).ToList();
-                var ctToken = _dupCts.Token;
+                var ctToken = _cleanCts.Token;
                 var progress = new Progress<CleanProgress>(p =>
                 {
                     // Stops moving the bar once cancel is requested, so progress that is already
@@ -220,8 +220,8 @@ namespace DradeLix.Controls
             finally
             {
                 Busy.CancelRequested -= OnCleanCancel;
-                _dupCts?.Dispose();
-                _dupCts = null;
+                _cleanCts?.Dispose();
+                _cleanCts = null;
                 _cleaning = false;
                 Busy.Hide();
                 UpdateUiState();
@@ -233,7 +233,7 @@ namespace DradeLix.Controls
 
         private void OnCleanCancel()
         {
-            _dupCts?.Cancel();
+            _cleanCts?.Cancel();
         }
 
         private void SetAllSelection(bool selected)

@@ -34,14 +34,14 @@ public partial class MigrateDialog : Window
         }
 
         // 列出其他固定盘（非源盘、已就绪）
-        var systemRoot = Path.GetPathRoot(sourceDir)?.ToUpperInvariant() ?? "";
+        var sourceRoot = Path.GetPathRoot(sourceDir)?.ToUpperInvariant() ?? "";
         var items = new ObservableCollection<DriveItem>();
         foreach (var d in DriveInfo.GetDrives())
         {
             // Only ready fixed drives are listed; IsReady is checked first because reading
             // VolumeLabel or free space on a non-ready drive throws.
             if (d.DriveType != DriveType.Fixed || !d.IsReady) continue;
-            if (d.Name.TrimEnd('\\').Equals(systemRoot.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            if (d.Name.TrimEnd('\\').Equals(sourceRoot.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 continue; // 跳过源盘
             items.Add(new DriveItem
             {
