@@ -226,11 +226,11 @@ namespace DradeLix.Controls
             if (items.Count == 0) return;
 
             long freeable = items.Sum(i => i.Size);
-            // Items of 1 GiB (1073741824 bytes) or more are counted apart from the recycle-bin
+            // Items of 1 GiB (Cleaner.RecycleLimit) or more are counted apart from the recycle-bin
             // count, and the dialog warns that they are deleted outright. Items whose own kind is
             // RecycleBin are left out, since they are already in the bin.
-            int recycle = items.Count(i => i.UseRecycleBin && i.Kind != ItemKind.RecycleBin && i.Size < 1073741824L);
-            int bigFiles = items.Count(i => i.Size >= 1073741824L);
+            int recycle = items.Count(i => i.UseRecycleBin && i.Kind != ItemKind.RecycleBin && i.Size < Cleaner.RecycleLimit);
+            int bigFiles = items.Count(i => i.Size >= Cleaner.RecycleLimit);
             string extra = recycle > 0
                 ? $"\n\n其中 {recycle} 项会移入回收站（可恢复），其余缓存类将直接删除（系统会自动重建）。"
                 : "\n\n所选均为系统缓存，将直接删除（系统会自动重建，不影响使用）。";
@@ -420,7 +420,7 @@ namespace DradeLix.Controls
             _cats.Any(c => c.IsSelected && c.Result.Items.Any(i => i.Selected));
 
         /// <summary>
-        /// 统一刷新按钮状态（细则 2.2 / 3.5）：
+        /// 统一刷新按钮状态：
         /// 扫描中禁用“开始扫描”，清理中把按钮变成“停止清理”，两者不能同时操作。
         /// </summary>
         private void UpdateUiState()

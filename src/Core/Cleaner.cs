@@ -27,7 +27,7 @@ public sealed class CleanResult
 public static class Cleaner
 {
     /// <summary>Items of 1 GiB or more are deleted outright even where UseRecycleBin is set.</summary>
-    private const long RecycleLimit = 1L << 30;
+    public const long RecycleLimit = 1L << 30;
 
     public static CleanResult Clean(IReadOnlyList<ScanItem> items,
         IProgress<CleanProgress>? progress = null, CancellationToken ct = default)
